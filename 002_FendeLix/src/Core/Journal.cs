@@ -139,7 +139,7 @@ public static class Journal
         done.Wait(3000);
     }
 
-    private static void WriteWav(string path, float[] pcm, int rate)
+    internal static void WriteWav(string path, float[] pcm, int rate)
     {
         using var fs = File.Create(path);
         using var bw = new BinaryWriter(fs);
