@@ -64,7 +64,7 @@ public static class Door
     public static ProcessStartInfo Install(string module, bool update) => Start(InstallArgs(module, update));
 
     private static string[] RunArgs(IEnumerable<string> files, IReadOnlyDictionary<string, string> options) =>
-        ["run", .. options.SelectMany(option => new[] { "-" + option.Key, option.Value }), "-Files", .. files];
+        ["run", .. options.SelectMany(option => new[] { "-" + option.Key, option.Value }), .. files];
     public static string RunLine(IEnumerable<string> files, IReadOnlyDictionary<string, string> options) => Line(RunArgs(files, options));
     public static ProcessStartInfo Run(IEnumerable<string> files, IReadOnlyDictionary<string, string> options) => Start(RunArgs(files, options));
 }
