@@ -35,6 +35,8 @@ public sealed class Library : IDisposable
         try
         {
             _db.Open();
+            // SQLite's own lower() folds ASCII only; the find box must fold Cyrillic too.
+            _db.CreateFunction("fold", (string? text) => text?.ToLowerInvariant());
             Run("""
                 CREATE TABLE IF NOT EXISTS dictations (id TEXT PRIMARY KEY, created TEXT NOT NULL, outcome TEXT, text TEXT,
                     audio TEXT, pinned INTEGER NOT NULL DEFAULT 0, origin TEXT, record TEXT NOT NULL);
@@ -97,7 +99,7 @@ public sealed class Library : IDisposable
     /// <summary>Newest first; find narrows by the text, regardless of case.</summary>
     public List<DictationRecord> Dictations(string find, int limit)
     {
-        using var command = Command("SELECT record, pinned, audio FROM dictations WHERE $find = '' OR instr(lower(text), lower($find)) > 0 " +
+        using var command = Command("SELECT record, pinned, audio FROM dictations WHERE $find = '' OR instr(fold(text), fold($find)) > 0 " +
                                     "ORDER BY created DESC LIMIT $limit", ("$find", find), ("$limit", limit));
         using var reader = command.ExecuteReader();
         var list = new List<DictationRecord>();

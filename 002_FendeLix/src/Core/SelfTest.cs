@@ -50,7 +50,8 @@ public static class SelfTest
             Check("door describe", () =>
             {
                 if (!Door.Ready) return Door.Trouble;
-                var (told, why) = Door.Describe().GetAwaiter().GetResult();
+                // Off the UI thread: its context would wait on the very thread that blocks here.
+                var (told, why) = Task.Run(Door.Describe).GetAwaiter().GetResult();
                 return told.HasValue ? "" : why;
             });
 
