@@ -141,7 +141,7 @@ public partial class MainWindow
         body.Children.Add(new TextBlock { Classes = { "cardtitle" }, Text = Lang.T("ДИКТОВКА") });
         var state = dictation.Session.Now;
         body.Children.Add(new TextBlock { Classes = { "note" }, TextWrapping = TextWrapping.Wrap,
-            Text = state.State == State.Off ? Lang.F("Диктовка выключена: {0}", state.Text) : Lang.T("Right Alt + F12 - диктовать в окно с фокусом; Right Alt + F11 - запись.") });
+            Text = state.State == State.Off ? Lang.F("Диктовка выключена: {0}", Lang.T(state.Text)) : Lang.T("Right Alt + F12 - диктовать в окно с фокусом; Right Alt + F11 - запись.") });
 
         RadioButton Choice(string group, string id, string title, bool chosen, bool enabled, Action pick)
         {
