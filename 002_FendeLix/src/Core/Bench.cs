@@ -35,7 +35,7 @@ public static class Bench
             return 2;
         }
         var config = DictationConfig.Load();
-        var engine = run.CloudStand.Length > 0 ? "openai_batch" : config.Engine;
+        var engine = config.EngineInUse;
         var problem = Recognition.Problem(engine, config);
         if (problem.Length > 0)
         {

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace FendeLix.Core;
 
@@ -27,7 +28,12 @@ public sealed class DictationConfig
     public string TextModel { get; set; } = "gpt-4o-mini";
 
     /// <summary>--cloud-stand points every cloud call at the stand instead of the configured address.</summary>
+    [JsonIgnore]
     public string Address => (Program.Run.CloudStand.Length > 0 ? Program.Run.CloudStand : CloudUrl).TrimEnd('/');
+
+    /// <summary>--cloud-stand also makes the cloud engine the one in use.</summary>
+    [JsonIgnore]
+    public string EngineInUse => Program.Run.CloudStand.Length > 0 ? "openai_batch" : Engine;
 
     private static string FilePath => Path.Combine(Paths.Config, "dictation.json");
 

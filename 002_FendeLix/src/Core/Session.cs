@@ -31,7 +31,7 @@ public sealed class Session
 
     public Snapshot Now => _now;
 
-    private string Engine => Program.Run.CloudStand.Length > 0 ? "openai_batch" : _host.Config.Engine;
+    private string Engine => _host.Config.EngineInUse;
     private string EngineTitle => Engine == "local" ? _host.LocalTitle : DictationConfig.TitleOf(Engine);
 
     private void Post(State state, string text = "", string error = "", string mode = "")
