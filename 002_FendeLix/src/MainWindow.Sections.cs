@@ -61,12 +61,7 @@ public partial class MainWindow
             var head = Row(new TextBlock { Classes = { "caption", "num" }, Text = record.Created.ToString("dd.MM HH:mm:ss", CultureInfo.InvariantCulture) },
                 new TextBlock { Classes = { "caption" }, Text = Lang.T(record.Outcome) },
                 new TextBlock { Classes = { "caption" }, Text = record.Engine + (record.Mode is { Length: > 0 } m && m != "raw" ? " · " + Lang.T(TextModes.TitleOf(m)) : "") });
-            var copy = Small("КОПИРОВАТЬ", async () =>
-            {
-                if (TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard) return;
-                await clipboard.SetTextAsync(record.Pasted);
-                SetStatus("Текст скопирован.");
-            }, "dictation_copy");
+            var copy = Small("КОПИРОВАТЬ", async () => await Copy(record.Pasted, "Текст скопирован."), "dictation_copy");
             head.Children.Add(copy);
             if (record.Audio.Length > 0)
             {
@@ -257,12 +252,7 @@ public partial class MainWindow
                     new TextBlock { Text = item.Title, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center },
                     new TextBlock { Classes = { "caption" }, Text = TimeSpan.FromSeconds(item.Seconds).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture), VerticalAlignment = VerticalAlignment.Center },
                     Small("ПАПКА", () => OpenFolder(Path.GetDirectoryName(path)!), "recording_open"),
-                    Small("ПУТЬ", async () =>
-                    {
-                        if (TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard) return;
-                        await clipboard.SetTextAsync(path);
-                        SetStatus("Путь скопирован.");
-                    }, "recording_copy")),
+                    Small("ПУТЬ", async () => await Copy(path, "Путь скопирован."), "recording_copy")),
             });
         }
     }
