@@ -94,11 +94,19 @@ public class LibraryTests
         Program.Run.DataRoot = root;
         Journal.Start(root);
         Journal.Post(() => Library.Current!.AudioDays = 0);
+        // A job that throws and a phrase whose audio cannot be written leave the writer going.
+        var blocked = DateTime.Now.AddYears(-1);
+        Directory.CreateDirectory(Path.Combine(root, "library", "audio"));
+        File.WriteAllText(Path.Combine(root, "library", "audio", blocked.ToString("yyyy-MM")), "not a folder");
+        Journal.Post(() => throw new IOException("disk full"));
+        Journal.Dictation(Record("blocked", blocked, "без звука", "cancelled"), new float[8000]);
         Journal.Dictation(Record("pasted", DateTime.Now, "вставлено"), new float[16000]);
         Journal.Dictation(Record("cancelled", DateTime.Now.AddSeconds(1), "", "cancelled"), new float[8000]);
         Journal.Flush();
 
         var rows = Library.Current!.Dictations("", 10).ToDictionary(r => r.Id);
+        Assert.False(rows.ContainsKey("blocked"));
+        Assert.Contains("без звука", File.ReadAllText(Path.Combine(root, "library", "dictations.jsonl")));
         Assert.Equal("", rows["pasted"].Audio);
         var wav = File.ReadAllBytes(Path.Combine(root, rows["cancelled"].Audio));
         Assert.Equal(44 + 16000, wav.Length);

@@ -37,8 +37,13 @@ public static class Journal
         Directory.CreateDirectory(Path.Combine(root, "logs"));
         Directory.CreateDirectory(Library);
         // The only consumer of Jobs, so jobs run one at a time in posting order; a job that throws
-        // ends this thread and nothing after it is written.
-        new Thread(() => { foreach (var job in Jobs.GetConsumingEnumerable()) job(); })
+        // is told on stderr, not logged (the log's own job may be what fails), and the next one runs.
+        new Thread(() =>
+        {
+            foreach (var job in Jobs.GetConsumingEnumerable())
+                try { job(); }
+                catch (Exception ex) { Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [ERR] disk job: {ex.Message}"); }
+        })
         {
             IsBackground = true,
             Name = "disk",
@@ -79,7 +84,7 @@ public static class Journal
     /// <summary>
     /// One dictated phrase: WAV 16k + a library row. Written once for every outcome
     /// (pasted, cancelled, no_audio, focus_lost, no_text) - so history has everything.
-    /// If the library cannot take it, the record goes to the JSONL instead.
+    /// If the library row or the audio cannot be written, the record goes to the JSONL instead.
     /// </summary>
     public static void Dictation(DictationRecord record, float[] pcm16k)
     {
@@ -88,20 +93,22 @@ public static class Journal
             // May be null if the library failed to open; the record then falls through to the
             // JSONL.
             var lib = FendeLix.Core.Library.Current;
-            // A pasted phrase keeps its audio only when the library keeps audio.
-            if (lib is null || lib.AudioDays != 0 || record.Outcome != "pasted")
-            {
-                var dir = Path.Combine(Library, "audio", record.Created.ToString("yyyy-MM"));
-                Directory.CreateDirectory(dir);
-                var wav = Path.Combine(dir, record.Id + ".wav");
-                WriteWav(wav, pcm16k, 16000);
-                // Stored relative to the root, for example audio\2024-05\<id>.wav under library,
-                // so records stay valid if the root folder moves.
-                record.Audio = Path.GetRelativePath(_root, wav);
-            }
-
+            // A failed audio write takes the same way as a failed row: the record, without audio,
+            // goes to the JSONL.
             try
             {
+                // A pasted phrase keeps its audio only when the library keeps audio.
+                if (lib is null || lib.AudioDays != 0 || record.Outcome != "pasted")
+                {
+                    var dir = Path.Combine(Library, "audio", record.Created.ToString("yyyy-MM"));
+                    Directory.CreateDirectory(dir);
+                    var wav = Path.Combine(dir, record.Id + ".wav");
+                    WriteWav(wav, pcm16k, 16000);
+                    // Stored relative to the root, for example audio\2024-05\<id>.wav under library,
+                    // so records stay valid if the root folder moves.
+                    record.Audio = Path.GetRelativePath(_root, wav);
+                }
+
                 if (lib is null) throw new InvalidOperationException("the library is not open");
                 lib.Put(record, "3.0", true);
             }
