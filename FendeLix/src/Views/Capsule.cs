@@ -30,7 +30,7 @@ public sealed class Capsule : Window
     private const double BodyWidth = 540;
     private const double PillWidth = 120;
     private const double PillHeight = 12;
-    private readonly double _k;
+    private readonly double _scale;
     private readonly bool _offScreen;
 
     private readonly Border _pill;
@@ -64,7 +64,7 @@ public sealed class Capsule : Window
 
     public Capsule(double scale, bool offScreen)
     {
-        _k = scale;
+        _scale = scale;
         _offScreen = offScreen;
         _fold = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
 
@@ -75,16 +75,16 @@ public sealed class Capsule : Window
         Topmost = true;
         Background = Brushes.Transparent;
         TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
-        Width = BaseWidth * _k;
-        Height = BaseHeight * _k;
+        Width = BaseWidth * _scale;
+        Height = BaseHeight * _scale;
         Title = "FendeLix capsule";
 
         // The dot. Nothing else shows until the pointer comes near.
         _pill = new Border
         {
-            Width = PillWidth * _k,
-            Height = PillHeight * _k,
-            CornerRadius = new CornerRadius(PillHeight * _k / 2),
+            Width = PillWidth * _scale,
+            Height = PillHeight * _scale,
+            CornerRadius = new CornerRadius(PillHeight * _scale / 2),
             Background = Ground,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
@@ -97,24 +97,23 @@ public sealed class Capsule : Window
             if (point.IsLeftButtonPressed) ShowReady();
             else if (point.IsRightButtonPressed) CapsuleMenu.Open(this, MenuItems());
         };
-        var templates = Styles;
-        templates.Add(new Style(_ => ContentPart(""))
+        Styles.Add(new Style(_ => ContentPart(""))
         {
             Setters =
             {
                 new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent),
                 new Setter(ContentPresenter.CornerRadiusProperty,
-                    new CornerRadius(20 * _k)),
+                    new CornerRadius(20 * _scale)),
             },
         });
-        templates.Add(new Style(_ => ContentPart(":pointerover"))
+        Styles.Add(new Style(_ => ContentPart(":pointerover"))
         {
             Setters =
             {
                 new Setter(ContentPresenter.BackgroundProperty, Hover),
             },
         });
-        templates.Add(new Style(_ => ContentPart(":pressed"))
+        Styles.Add(new Style(_ => ContentPart(":pressed"))
         {
             Setters =
             {
@@ -124,35 +123,35 @@ public sealed class Capsule : Window
 
         _dot = new Ellipse
         {
-            Width = 11 * _k,
-            Height = 11 * _k,
+            Width = 11 * _scale,
+            Height = 11 * _scale,
             Fill = Green,
             VerticalAlignment = VerticalAlignment.Center,
         };
         var bars = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 3 * _k,
+            Spacing = 3 * _scale,
             VerticalAlignment = VerticalAlignment.Center,
         };
         for (var i = 0; i < _bars.Length; i++)
         {
             _bars[i] = new Rectangle
             {
-                Width = 5 * _k,
-                Height = 4 * _k,
+                Width = 5 * _scale,
+                Height = 4 * _scale,
                 Fill = Green,
-                RadiusX = 2 * _k,
-                RadiusY = 2 * _k,
+                RadiusX = 2 * _scale,
+                RadiusY = 2 * _scale,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             bars.Children.Add(_bars[i]);
         }
-        var words = 18 * _k;
+        var textSize = 18 * _scale;
         _text = new TextBlock
         {
             Foreground = Ink,
-            FontSize = words,
+            FontSize = textSize,
             VerticalAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Right,
             TextWrapping = TextWrapping.NoWrap,   // one quiet line - never its own scrollbar
@@ -160,14 +159,14 @@ public sealed class Capsule : Window
         _timer = new TextBlock
         {
             Foreground = Quiet,
-            FontSize = words,
+            FontSize = textSize,
             VerticalAlignment = VerticalAlignment.Center,
             FontFamily = new FontFamily("Consolas"),
         };
         _engine = new TextBlock
         {
             Foreground = Quiet,
-            FontSize = 14 * _k,
+            FontSize = 14 * _scale,
             VerticalAlignment = VerticalAlignment.Center,
         };
 
@@ -176,17 +175,17 @@ public sealed class Capsule : Window
         {
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            Padding = new Thickness(9 * _k, 0),
-            Height = 40 * _k,
+            Padding = new Thickness(9 * _scale, 0),
+            Height = 40 * _scale,
             MinHeight = 0,
             VerticalAlignment = VerticalAlignment.Center,
             Focusable = false,
             Cursor = new Cursor(StandardCursorType.Hand),
             Content = new Border
             {
-                Width = 22 * _k,
-                Height = 22 * _k,
-                CornerRadius = new CornerRadius(5 * _k),
+                Width = 22 * _scale,
+                Height = 22 * _scale,
+                CornerRadius = new CornerRadius(5 * _scale),
                 Background = Stop,
             },
         };
@@ -210,28 +209,28 @@ public sealed class Capsule : Window
         var well = new Border
         {
             Background = Well,
-            CornerRadius = new CornerRadius(18 * _k),
-            Height = 36 * _k,
-            Padding = new Thickness(PillHeight * _k, 0, 2 * _k, 0),
+            CornerRadius = new CornerRadius(18 * _scale),
+            Height = 36 * _scale,
+            Padding = new Thickness(PillHeight * _scale, 0, 2 * _scale, 0),
             VerticalAlignment = VerticalAlignment.Center,
             Child = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = 9 * _k,
+                Spacing = 9 * _scale,
                 Children = { _dot, bars, _timer, _again, _pause },
             },
         };
         foreach (var item in new Control[] { _dot, bars, _timer })
             item.VerticalAlignment = VerticalAlignment.Center;
-        _again.Height = _pause.Height = 32 * _k;
+        _again.Height = _pause.Height = 32 * _scale;
         var row = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto,Auto,Auto,Auto"),
-            Margin = new Thickness(6 * _k, 0, 8 * _k, 0),
+            Margin = new Thickness(6 * _scale, 0, 8 * _scale, 0),
         };
         void Add(Control item, int column, double right = 10)
         {
-            item.Margin = new Thickness(0, 0, right * _k, 0);
+            item.Margin = new Thickness(0, 0, right * _scale, 0);
             Grid.SetColumn(item, column);
             row.Children.Add(item);
         }
@@ -251,7 +250,7 @@ public sealed class Capsule : Window
         _apart = new Rectangle
         {
             Width = 1,
-            Height = 24 * _k,
+            Height = 24 * _scale,
             Fill = Quiet,
             Opacity = 0.35,
             VerticalAlignment = VerticalAlignment.Center,
@@ -261,10 +260,10 @@ public sealed class Capsule : Window
 
         _body = new Border
         {
-            Width = BodyWidth * _k,
+            Width = BodyWidth * _scale,
             HorizontalAlignment = HorizontalAlignment.Center,
             Background = Ground,
-            CornerRadius = new CornerRadius(BaseHeight * _k / 2),
+            CornerRadius = new CornerRadius(BaseHeight * _scale / 2),
             // Inside a window the decorations are off, so this edge is the
             // panel's own - quiet, because the window behind it is in use.
             Child = row,
@@ -277,7 +276,7 @@ public sealed class Capsule : Window
         microphone.Stroke = Ink;
         // The icons are drawn at 12.6 units, so this scales the microphone to 22 units times the
         // panel scale.
-        var size = 22 * _k / 12.6;
+        var size = 22 * _scale / 12.6;
         _dictate = Start(new LayoutTransformControl
         {
             LayoutTransform = new ScaleTransform(size, size),
@@ -288,24 +287,24 @@ public sealed class Capsule : Window
                 Native.GetForegroundWindow()));
         var recorder = Start(new Ellipse
         {
-            Width = PillHeight * _k,
-            Height = PillHeight * _k,
+            Width = PillHeight * _scale,
+            Height = PillHeight * _scale,
             Fill = Red,
             VerticalAlignment = VerticalAlignment.Center,
         }, Lang.T("ЗАПИСЬ"), "Right Alt + F11", () => Host?.ToggleRecording());
         var pair = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 6 * _k,
+            Spacing = 6 * _scale,
             HorizontalAlignment = HorizontalAlignment.Center,
             Children = { _dictate, recorder },
         };
         _ready = new Border
         {
-            Width = BodyWidth * _k,
+            Width = BodyWidth * _scale,
             HorizontalAlignment = HorizontalAlignment.Center,
             Background = Ground,
-            CornerRadius = new CornerRadius(BaseHeight * _k / 2),
+            CornerRadius = new CornerRadius(BaseHeight * _scale / 2),
             Child = pair,
             IsVisible = false,
             BorderBrush = new SolidColorBrush(Color.FromArgb(64, 139, 152, 165)),
@@ -317,7 +316,7 @@ public sealed class Capsule : Window
 
         // A right click anywhere on the start buttons opens the panel's menu;
         // it is caught on the tunnel so the buttons inside do not swallow it.
-        ((Interactive)_ready).AddHandler(InputElement.PointerPressedEvent, (_, e) =>
+        _ready.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
         {
             if (!e.GetCurrentPoint(_ready).Properties.IsRightButtonPressed) return;
             e.Handled = true;
@@ -372,9 +371,9 @@ public sealed class Capsule : Window
             Foreground = brush,
             Background = Brushes.Transparent,  // the panel carries the colour
             BorderThickness = new Thickness(0),
-            FontSize = 21 * _k,
-            Padding = new Thickness(9 * _k, 0),
-            Height = 40 * _k,
+            FontSize = 21 * _scale,
+            Padding = new Thickness(9 * _scale, 0),
+            Height = 40 * _scale,
             MinHeight = 0,
             VerticalAlignment = VerticalAlignment.Center,  // align with the well
             VerticalContentAlignment = VerticalAlignment.Center,  // glyph centered in the 40
@@ -390,7 +389,7 @@ public sealed class Capsule : Window
         var sign = Icons.Sign(name);
         sign.Stroke = Quiet;
         // Same 12.6-unit basis as the microphone: size 17 at scale 1 gives a factor of about 1.35.
-        var scale = size * _k / 12.6;
+        var scale = size * _scale / 12.6;
         return new LayoutTransformControl
         {
             LayoutTransform = new ScaleTransform(scale, scale),
@@ -407,8 +406,8 @@ public sealed class Capsule : Window
             Content = Mark(name, size),
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            Padding = new Thickness(8 * _k, 0),
-            Height = 34 * _k,
+            Padding = new Thickness(8 * _scale, 0),
+            Height = 34 * _scale,
             MinHeight = 0,
             VerticalAlignment = VerticalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
@@ -441,7 +440,7 @@ public sealed class Capsule : Window
         var inside = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 9 * _k,
+            Spacing = 9 * _scale,
             Children =
             {
                 mark,
@@ -449,7 +448,7 @@ public sealed class Capsule : Window
                 {
                     Text = word,
                     Foreground = Ink,
-                    FontSize = 17 * _k,
+                    FontSize = 17 * _scale,
                     FontWeight = FontWeight.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center,
                 },
@@ -457,7 +456,7 @@ public sealed class Capsule : Window
                 {
                     Text = keys,
                     Foreground = Quiet,
-                    FontSize = 12.5 * _k,
+                    FontSize = 12.5 * _scale,
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             },
@@ -466,8 +465,8 @@ public sealed class Capsule : Window
         {
             Background = Brushes.Transparent,  // the panel carries the colour
             BorderThickness = new Thickness(0),
-            Padding = new Thickness(14 * _k, 0),
-            Height = 40 * _k,
+            Padding = new Thickness(14 * _scale, 0),
+            Height = 40 * _scale,
             MinHeight = 0,
             VerticalAlignment = VerticalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
@@ -514,10 +513,10 @@ public sealed class Capsule : Window
         var height = (int)Math.Round(Height * scale);
         // The top gap is the larger of a scaled 24 pixels and 5.5% of the work area; on a
         // 1040-pixel-high area at scale 1 that is 57 pixels.
-        var gap = Math.Max(24 * _k * scale, area.Height * 0.055);
+        var gap = Math.Max(24 * _scale * scale, area.Height * 0.055);
         // At the bottom the panel sits just above the work area's lower edge.
         var y = Host?.Config.Panel == "bottom"
-            ? area.Y + area.Height - height - (int)Math.Round(14 * _k * scale)
+            ? area.Y + area.Height - height - (int)Math.Round(14 * _scale * scale)
             : area.Y + (int)gap;
         // Centred horizontally in the primary screen's work area.
         Position = new PixelPoint(area.X + (area.Width - width) / 2, y);
@@ -559,8 +558,8 @@ public sealed class Capsule : Window
         var ratio = RenderScaling;  // region units are physical pixels
         var windowWidth = (int)Math.Round(Width * ratio);
         var windowHeight = (int)Math.Round(Height * ratio);
-        var width = (int)Math.Round((atRest ? PillWidth : BodyWidth) * _k * ratio);
-        var height = (int)Math.Round((atRest ? PillHeight : BaseHeight) * _k * ratio);
+        var width = (int)Math.Round((atRest ? PillWidth : BodyWidth) * _scale * ratio);
+        var height = (int)Math.Round((atRest ? PillHeight : BaseHeight) * _scale * ratio);
         var left = (windowWidth - width) / 2;
         var top = (windowHeight - height) / 2;
         Native.SetWindowRgn(handle, Native.CreateRectRgn(left, top, left + width, top + height), true);
@@ -605,7 +604,7 @@ public sealed class Capsule : Window
             // 7 bars the first centre is 1/14; at level 0.5 it reaches (0.5 - 0.043) * 2.2, about
             // 1, so it stands at the full 26 units while the last bar, centre 13/14, stays at the
             // 4-unit floor.
-            _bars[i].Height = (4 + 22 * Math.Clamp((level - center * 0.6) * 2.2, 0, 1)) * _k;
+            _bars[i].Height = (4 + 22 * Math.Clamp((level - center * 0.6) * 2.2, 0, 1)) * _scale;
         }
     }
 
@@ -670,7 +669,7 @@ public sealed class Capsule : Window
                 _clock.Stop();
                 Pulse(true);
                 // flatten the meter to a faint idle line - the clock stopped, it mustn't jump
-                foreach (var bar in _bars) bar.Height = 4 * _k;
+                foreach (var bar in _bars) bar.Height = 4 * _scale;
                 break;
             case State.Error:
                 _dot.Fill = Red;
@@ -709,7 +708,7 @@ public sealed class Capsule : Window
         // Nothing reads the meter while it is not moving - flatten it the way
         // the dictation does when its clock stops.
         if (paused || saving)
-            foreach (var bar in _bars) bar.Height = 4 * _k;
+            foreach (var bar in _bars) bar.Height = 4 * _scale;
         // The clock keeps running while paused; Tick reads the recorder's own elapsed time, so the
         // timer shows what the recorder reports.
         _clock.Start();
