@@ -70,9 +70,9 @@ public partial class MainWindow : Window
         // clears it, and ComponentBlock sets it again for the installing row.
         if (_courseRow is { } row)
         {
-            row.Item1.IsIndeterminate = said.Share < 0;
-            if (said.Share >= 0) row.Item1.Value = said.Share * 100;
-            row.Item2.Text = text;
+            row.Bar.IsIndeterminate = said.Share < 0;
+            if (said.Share >= 0) row.Bar.Value = said.Share * 100;
+            row.Step.Text = text;
         }
     }
 
@@ -357,18 +357,17 @@ public partial class MainWindow : Window
     private Control MachineBadge()
     {
         var lines = MachineLines();
-        string status(string name) => lines.TextOf(name);
         // Only the part before the first comma is kept, and trademark marks and generation
         // prefixes are removed, so the processor name stays short in the one-line caption.
-        var processor = status(Lang.T("Процессор")).Split(',')[0].Replace("(R)", "").Replace("(TM)", "")
+        var processor = lines.TextOf(Lang.T("Процессор")).Split(',')[0].Replace("(R)", "").Replace("(TM)", "")
                                            .Replace("12th Gen ", "").Replace("Intel Core", "Intel").Trim();
         var gpus = lines.Where(line => line.Name == Lang.T("Видеокарта")).Select(line => line.Text.Replace("(R)", "").Replace("(TM)", "").Trim()).ToList();
-        var parts = new List<string> { status("Windows").Split(',')[0].Replace(" Professional", " Pro") };
+        var parts = new List<string> { lines.TextOf("Windows").Split(',')[0].Replace(" Professional", " Pro") };
         if (processor.Length > 0) parts.Add(processor);
         parts.AddRange(gpus);
         // An empty memory or disk line is skipped so the caption gets no empty "·" separator.
-        if (status(Lang.T("Память")) is { Length: > 0 } s1) parts.Add(s1);
-        if (status(Lang.T("Диск программы")) is { Length: > 0 } s2) parts.Add(s2);
+        if (lines.TextOf(Lang.T("Память")) is { Length: > 0 } memory) parts.Add(memory);
+        if (lines.TextOf(Lang.T("Диск программы")) is { Length: > 0 } disk) parts.Add(disk);
 
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         content.Children.Add(Icons.Sign("gpu"));

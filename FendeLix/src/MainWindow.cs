@@ -138,10 +138,10 @@ public partial class MainWindow : Window
     private string _setupModule = "";
 
     private DoorEvent? _course;
-    private (ProgressBar Bar, TextBlock Won)? _courseRow;
+    private (ProgressBar Bar, TextBlock Step)? _courseRow;
 
     private bool _asking;
-    private string _sheet = "";      // WHICH ROW'S SHEET IS OPEN: settings OR about
+    private string _sheet = "";      // the open sheet: setup, settings or about; "" when none
     private Panel _into = null!;
 
     /// <summary>
