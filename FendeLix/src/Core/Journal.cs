@@ -103,7 +103,7 @@ public static class Journal
                     var dir = Path.Combine(Library, "audio", record.Created.ToString("yyyy-MM"));
                     Directory.CreateDirectory(dir);
                     var wav = Path.Combine(dir, record.Id + ".wav");
-                    WriteWav(wav, pcm16k, 16000);
+                    WriteWav(wav, pcm16k, Microphone.Rate);
                     // Stored relative to the root, for example audio\2024-05\<id>.wav under library,
                     // so records stay valid if the root folder moves.
                     record.Audio = Path.GetRelativePath(_root, wav);
